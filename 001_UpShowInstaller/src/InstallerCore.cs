@@ -86,7 +86,7 @@ internal static class InstallerCore
         await output.FlushAsync();
     }
 
-    internal static async Task VerifyPayloadAsync(string file, string expectedHash, Action<long, long>? progress)
+    internal static async Task VerifyPayloadAsync(string file, string expectedHash, Action<long, long>? progress = null)
     {
         using var input = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, useAsync: true);
         using var sha = SHA256.Create();

@@ -34,13 +34,15 @@ internal static class Program
 
         try
         {
-            var options = InstallOptions.Parse(args);
+            // "--preview=STATE" alone opens the window in preview; it needs no payload.
+            var preview = args.Length == 1 && args[0].StartsWith("--preview=", StringComparison.Ordinal);
+            var options = preview ? new InstallOptions() : InstallOptions.Parse(args);
             // An empty payload path means the app package is missing, so the run stops before any
             // window or registry lookup.
-            if (string.IsNullOrEmpty(options.Payload)) throw new ArgumentException("请运行完整的映序安装包。");
+            if (!preview && string.IsNullOrEmpty(options.Payload)) throw new ArgumentException("请运行完整的映序安装包。");
             if (options.Silent) return Silent(options);
             var app = new Application();
-            var window = new InstallerWindow(options, false, null);
+            var window = new InstallerWindow(options, preview, preview ? args[0].Substring(10) : null);
             app.Run(window.Window);
             return window.ExitCode;
         }

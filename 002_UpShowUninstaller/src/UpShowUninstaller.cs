@@ -37,13 +37,15 @@ namespace UpShowUninstaller {
                     }
                     // The target is checked before relaunching, so a bad or unregistered directory
                     // is reported from the first launch.
-                    UninstallTarget target = UninstallTarget.Find(directory);
+                    // "--preview=STATE" alone opens the window in preview, with no target and no relaunch.
+                    bool preview = args.Length == 1 && args[0].StartsWith("--preview=", StringComparison.Ordinal);
+                    UninstallTarget target = preview ? null : UninstallTarget.Find(directory);
                     string current = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                     bool temporary = current.StartsWith(Path.Combine(Path.GetTempPath(), "UpShow-Uninstall-"), StringComparison.OrdinalIgnoreCase);
                     // Only a copy that received --target and runs from an UpShow-Uninstall- temp
                     // folder does the work. Any other launch relaunches from temp, so no file in
                     // the install directory stays locked by this process.
-                    if (!handoff || !temporary) {
+                    if (!preview && (!handoff || !temporary)) {
                         string work = Path.Combine(Path.GetTempPath(), "UpShow-Uninstall-" + Guid.NewGuid().ToString("N"));
                         Directory.CreateDirectory(work);
                         string copy = Path.Combine(work, "UpShow-Uninstall.exe");
@@ -55,7 +57,7 @@ namespace UpShowUninstaller {
                         return 0;
                     }
                     var application = new Application();
-                    var window = new UninstallerWindow(target, false, "setup", null);
+                    var window = new UninstallerWindow(target, preview, preview ? args[0].Substring(10) : "setup", null);
                     application.Run(window.Window);
                     return window.ExitCode;
                 } catch (Exception failure) {
