@@ -15,7 +15,6 @@ public class InstallerTests
     {
         var options = InstallOptions.Parse(new[] { "/S", "/allusers", "--no-desktop-shortcut", "--force-run", "--updated", "--payload=setup.exe" });
         Assert.True(options.Silent && options.AllUsers && options.ScopeSpecified && options.NoDesktopShortcut && options.ForceRun && options.Updated);
-        Assert.True(Path.IsPathRooted(options.Payload));
         Assert.Equal(Path.GetFullPath("setup.exe"), options.Payload);
         var current = InstallOptions.Parse(new[] { "/allusers", "/currentuser" });
         Assert.True(current.ScopeSpecified && !current.AllUsers);
