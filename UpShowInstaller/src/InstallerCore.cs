@@ -9,7 +9,7 @@ namespace UpShowInstaller;
 internal static class InstallerCore
 {
     internal const string AppExe = "映序 UpShow.exe";
-    internal const string RegistryKey = @"Software\3202cc8a-41fd-5887-90ce-b79aa1a686c5";
+    internal const string RegistryPath = @"Software\3202cc8a-41fd-5887-90ce-b79aa1a686c5";
 
     internal static string ValidatePath(string path)
     {

@@ -63,13 +63,13 @@ internal static class Program
         // An explicit directory wins; otherwise an update reuses the found folder and a fresh
         // install uses the default for the chosen scope.
         if (options.Directory is null) options.Directory = existing.Found ? existing.Path : ExistingInstall.DefaultPath(options.AllUsers);
-        InstallerCore.VerifyPayloadAsync(options.Payload, "b8b9561fd0842ec11273c8d771641126807c26b207f87544cf5d31b4924989e0").GetAwaiter().GetResult();
+        InstallerCore.VerifyPayloadAsync(options.Payload, BuildInfo.PayloadHash).GetAwaiter().GetResult();
         var code = InstallerCore.RunNative(options.Payload, options);
         if (code != 0) return code;
         // A zero exit code from setup is not taken as enough; the silent run returns 1 unless the
         // installed build checks out as 0.1.48.
-        if (!InstallerCore.VerifyInstalled(options.Directory, "0.1.48")) return 1;
-        if (options.ForceRun) Process.Start(new ProcessStartInfo(Path.Combine(options.Directory, "映序 UpShow.exe")) { UseShellExecute = true });
+        if (!InstallerCore.VerifyInstalled(options.Directory, BuildInfo.Version)) return 1;
+        if (options.ForceRun) Process.Start(new ProcessStartInfo(Path.Combine(options.Directory, InstallerCore.AppExe)) { UseShellExecute = true });
         return 0;
     }
 }
@@ -92,14 +92,14 @@ internal sealed class ExistingInstall
             // CurrentUser otherwise.
             if (scope is not null && (hive == RegistryHive.LocalMachine) != scope.Value) continue;
             using var root = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
-            using var key = root.OpenSubKey(@"Software\3202cc8a-41fd-5887-90ce-b79aa1a686c5");
+            using var key = root.OpenSubKey(InstallerCore.RegistryPath);
             var location = key?.GetValue("InstallLocation") as string;
             try
             {
                 // A registry entry counts only if its path passes validation and the main exe
                 // still exists there. A path that throws ArgumentException is skipped, and the
                 // search goes on to the next hive.
-                if (!string.IsNullOrEmpty(location) && File.Exists(System.IO.Path.Combine(InstallerCore.ValidatePath(location), "映序 UpShow.exe"))) return new ExistingInstall { Path = location, AllUsers = hive == RegistryHive.LocalMachine, Found = true };
+                if (!string.IsNullOrEmpty(location) && File.Exists(System.IO.Path.Combine(InstallerCore.ValidatePath(location), InstallerCore.AppExe))) return new ExistingInstall { Path = location, AllUsers = hive == RegistryHive.LocalMachine, Found = true };
             }
             catch (ArgumentException) { }
         }
@@ -111,12 +111,6 @@ internal sealed class ExistingInstall
 
 internal sealed class InstallerWindow
 {
-    /// <summary>
-    /// The required space is in bytes. 1102548086 / 1048576 rounded up gives the 1052 MB shown to
-    /// the user.
-    /// </summary>
-    private const long requiredSpace = 1102548086L;
-
     internal Window Window;
     private readonly InstallOptions options;
     private readonly bool preview;
@@ -146,7 +140,7 @@ internal sealed class InstallerWindow
         using (var icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("Icon")!)
             Window.Icon = BitmapFrame.Create(icon, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
         if (preview) Window.Title += " · 界面预览（不安装）";
-        Text("Version", "Windows 64 位 · 0.1.48" + (preview ? " · 界面预览" : ""));
+        Text("Version", "Windows 64 位 · " + BuildInfo.Version + (preview ? " · 界面预览" : ""));
         // An existing per-machine install is always updated per-machine; its scope
         // toggle is disabled below so an update can never move it between scopes.
         options.AllUsers = options.AllUsers || existing.AllUsers;
@@ -159,7 +153,7 @@ internal sealed class InstallerWindow
         previousDefault = existing.Found ? existing.Path! : ExistingInstall.DefaultPath(options.AllUsers);
         Get<TextBox>("InstallPath").Text = options.Directory ?? previousDefault;
         Get<CheckBox>("DesktopShortcut").IsChecked = !options.NoDesktopShortcut;
-        Text("SpaceNote", "请预留 " + Math.Ceiling(requiredSpace / 1048576d) + " MB 可用空间");
+        Text("SpaceNote", "请预留 " + Math.Ceiling(BuildInfo.RequiredBytes / 1048576d) + " MB 可用空间");
         Get<TextBox>("InstallPath").TextChanged += (_, _) => UpdateSpace();
         UpdateSpace();
         if (existing.Found)
@@ -204,7 +198,7 @@ internal sealed class InstallerWindow
                     {
                         try
                         {
-                            Process.Start(new ProcessStartInfo(Path.Combine(options.Directory!, "映序 UpShow.exe")) { UseShellExecute = true });
+                            Process.Start(new ProcessStartInfo(Path.Combine(options.Directory!, InstallerCore.AppExe)) { UseShellExecute = true });
                         }
                         catch (Exception ex)
                         {
@@ -285,7 +279,7 @@ internal sealed class InstallerWindow
         ExitCode = 0;
         Show("success");
         Text("ResultTitle", "你的工作台已就绪");
-        Text("ResultDetail", "映序 UpShow 0.1.48 已安装，开始你的下一场创作。");
+        Text("ResultDetail", "映序 UpShow " + BuildInfo.Version + " 已安装，开始你的下一场创作。");
     }
 
     private void ShowError(string title, string detail)
@@ -308,7 +302,7 @@ internal sealed class InstallerWindow
 
     private void UpdateSpace()
     {
-        var required = "所需空间 " + Math.Ceiling(requiredSpace / 1048576d) + " MB";
+        var required = "所需空间 " + Math.Ceiling(BuildInfo.RequiredBytes / 1048576d) + " MB";
         try
         {
             // GetPathRoot returns null or empty for a relative or bad path. The throw that follows
@@ -335,7 +329,7 @@ internal sealed class InstallerWindow
             if (!preview && InstallerCore.IsAppRunning()) throw new IOException("请先保存项目并退出映序，再继续安装。安装器不会强制关闭软件。");
             var drive = new DriveInfo(Path.GetPathRoot(options.Directory)!);
             // A drive that is not ready counts the same as one short on space.
-            if (!drive.IsReady || drive.AvailableFreeSpace < requiredSpace) throw new IOException("磁盘空间不足，请选择其他安装位置或先释放空间。");
+            if (!drive.IsReady || drive.AvailableFreeSpace < BuildInfo.RequiredBytes) throw new IOException("磁盘空间不足，请选择其他安装位置或先释放空间。");
         }
         catch (Exception ex)
         {
@@ -354,7 +348,7 @@ internal sealed class InstallerWindow
             var lastProgress = 0L;
             // Each throw from the hash check ends in the generic error screen, and nothing has
             // been run yet.
-            await InstallerCore.VerifyPayloadAsync(options.Payload, "b8b9561fd0842ec11273c8d771641126807c26b207f87544cf5d31b4924989e0", (copied, total) =>
+            await InstallerCore.VerifyPayloadAsync(options.Payload, BuildInfo.PayloadHash, (copied, total) =>
             {
                 // The UI refreshes only every 2 MB (2097152 bytes) and at the end. For a 1000 MB
                 // package that is about 500 updates, not one per buffer.
@@ -374,7 +368,7 @@ internal sealed class InstallerWindow
             Text("StepInstall", "安装 · 完成");
             Text("ProgressTitle", "正在确认安装结果");
             Get<ProgressBar>("Progress").IsIndeterminate = true;
-            if (!InstallerCore.VerifyInstalled(options.Directory!, "0.1.48")) throw new IOException("尚未确认新版本安装成功。请检查安装位置后重试。");
+            if (!InstallerCore.VerifyInstalled(options.Directory!, BuildInfo.Version)) throw new IOException("尚未确认新版本安装成功。请检查安装位置后重试。");
             Success();
         }
         catch (Win32Exception ex)
