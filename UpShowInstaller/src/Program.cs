@@ -18,10 +18,9 @@ internal static class Program
     [STAThread]
     internal static int Main(string[] args)
     {
-        bool ownsInstance;
         // The named mutex is held for the life of Main, so a second copy started in the same
         // session sees ownsInstance false and stops here.
-        using var mutex = new Mutex(true, @"Local\UpShow.BrandInstaller.3202cc8a", out ownsInstance);
+        using var mutex = new Mutex(true, @"Local\UpShow.BrandInstaller.3202cc8a", out var ownsInstance);
         if (!ownsInstance)
         {
             // In silent mode a second copy exits with no dialog, so an unattended run never blocks
@@ -348,15 +347,15 @@ internal sealed class InstallerWindow
             var lastProgress = 0L;
             // Each throw from the hash check ends in the generic error screen, and nothing has
             // been run yet.
-            await InstallerCore.VerifyPayloadAsync(options.Payload, BuildInfo.PayloadHash, (copied, total) =>
+            await InstallerCore.VerifyPayloadAsync(options.Payload, BuildInfo.PayloadHash, (checkedBytes, total) =>
             {
                 // The UI refreshes only every 2 MB (2097152 bytes) and at the end. For a 1000 MB
                 // package that is about 500 updates, not one per buffer.
-                if (copied == total || copied - lastProgress >= 2097152)
+                if (checkedBytes == total || checkedBytes - lastProgress >= 2097152)
                 {
-                    lastProgress = copied;
-                    Get<ProgressBar>("Progress").Value = copied * 100.0 / total;
-                    Text("ProgressDetail", "校验安装包 " + copied / 1048576 + " / " + total / 1048576 + " MB");
+                    lastProgress = checkedBytes;
+                    Get<ProgressBar>("Progress").Value = checkedBytes * 100.0 / total;
+                    Text("ProgressDetail", "校验安装包 " + checkedBytes / 1048576 + " / " + total / 1048576 + " MB");
                 }
             });
             PhaseInstall();

@@ -18,8 +18,7 @@ namespace UpShowUninstaller {
     internal static class Program {
         [STAThread]
         internal static int Main(string[] args) {
-            bool owner;
-            using (var mutex = new Mutex(true, @"Local\UpShow.BrandUninstaller.3202cc8a", out owner)) {
+            using (var mutex = new Mutex(true, @"Local\UpShow.BrandUninstaller.3202cc8a", out bool owner)) {
                 // A second instance exits with 1618, the Windows "another installation is already
                 // in progress" code, while the first holds the session-local mutex.
                 if (!owner) return 1618;
@@ -80,9 +79,7 @@ namespace UpShowUninstaller {
         internal UninstallerWindow(UninstallTarget target, bool preview, string state, string error) {
             this.target = target;
             this.preview = preview;
-            var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Layout");
-            try { Window = (Window)XamlReader.Load(stream); }
-            finally { if (stream != null) stream.Dispose(); }
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Layout")) Window = (Window)XamlReader.Load(stream);
             Window.Title = preview ? "映序 UpShow · 卸载 · 界面预览（不卸载）" : "映序 UpShow · 卸载";
             Visible("More", false); Visible("Settings", false); Text("SetupTitle", "确定卸载映序 UpShow？"); Text("Version", "仅移除软件和快捷方式，项目、授权与模型配置保留。"); Text("FooterNote", ""); Visible("FooterNote", false);
             Get<Button>("Primary").Content = "确认卸载";
